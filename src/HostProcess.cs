@@ -31,7 +31,7 @@ namespace IBardService
             if (CmdLineHelper.ExtractArg(args, "hostProcess", out args, out arg))
             {
                 Match match = Regex.Match(arg, @"hostProcess:(\d+)");
-                if (match.Groups.Count > 1)
+                if (match.Success)
                 {
                     hostProcessId = int.Parse(match.Groups[1].Value);
                 }
@@ -39,7 +39,7 @@ namespace IBardService
             if (CmdLineHelper.ExtractArg(args, "hostingProcessServiceUri", out args, out arg))
             {
                 Match match = Regex.Match(arg, @"hostingProcessServiceUri:(\S+)");
-                if (match.Groups.Count > 1)
+                if (match.Success)
                 {
                     hostProcessUri = match.Groups[1].Value;
                 }

@@ -6,9 +6,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 
-using Dalnerix.SSO.Client.Exceptions.SSO;
 
-using IBard.DatabaseCommon;
 using IBard.SQLServerDatabaseBackup;
 
 using IBardCommon;
@@ -16,8 +14,6 @@ using IBardCommon.Exceptions;
 using IBardCommon.Exceptions.Credentials;
 
 using IBardCore.Communication;
-using IBardCore.Communication.DS;
-using IBardCore.Communication.GUI;
 using IBardCore.Communication.Shell;
 using IBardCore.Communication.WebServices;
 
@@ -450,7 +446,11 @@ namespace IBardService
                 {
                     lock (_loggedFacadesLock)
                     {
-                        _loggedFacades.Add(serviceFacade);
+                        // A reused facade is in the collection already.
+                        if (!_loggedFacades.Contains(serviceFacade))
+                        {
+                            _loggedFacades.Add(serviceFacade);
+                        }
                     }
                 }
             }
@@ -476,7 +476,7 @@ namespace IBardService
 
                 switch (args.StatusChangeAction)
                 {
-                    case ChangeAction.Registrated:
+                    case ChangeAction.Registred:
                         if (args.InteractiveChanged) _noOfInteractiveGuis += 1;
                         break;
                     case ChangeAction.UnRegistred:
@@ -533,7 +533,7 @@ namespace IBardService
             var serviceFacade = sender as ServiceFacade;
             switch (logonStatusEventArgs.Status)
             {
-                case LogonStatus.LoggedOff:
+                case LogonStatus.Logout:
                     // Once logged off, the facade is unhooked and taken out of the collection, so
                     // lookups no longer find it.
                     serviceFacade.LogonStatusChanged -= SfOnLogonStatusChanged;

@@ -104,7 +104,14 @@ namespace IBardService.API
                 // GetTokenInformation.
                 TOKEN_USER UserToken = (TOKEN_USER)System.Runtime.InteropServices.Marshal.PtrToStructure(TokenInformation, typeof(TOKEN_USER));
 
-                SID = UserToken.User.Sid;
+                // The SID lies inside TokenInformation, which is freed below, so the caller gets a
+                // copy of its own to free.
+                int sidLength = 8 + 4 * Marshal.ReadByte(UserToken.User.Sid, 1);
+                SID = Marshal.AllocHGlobal(sidLength);
+                for (int i = 0; i < sidLength; i++)
+                {
+                    Marshal.WriteByte(SID, i, Marshal.ReadByte(UserToken.User.Sid, i));
+                }
             }
             finally
             {
@@ -129,6 +136,7 @@ namespace IBardService.API
                 IntPtr pSID;
                 GetProcessNativeSID(ptrProcessHandle, out pSID);
                 SecurityIdentifier sid = new SecurityIdentifier(pSID);
+                Marshal.FreeHGlobal(pSID);
                 return sid.Value;
             }
             finally

@@ -65,4 +65,51 @@ namespace IBardService.IPC {
             "ce/GetStateResponse")]
         AutoUpdaterState GetState();
     }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="AutoUpdaterState", Namespace="http://schemas.datacontract.org/2004/07/iBard24.Bootstrapper.Service")]
+    public partial class AutoUpdaterState : object {
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public int DownloadProgress { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string NewestVersion { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public HostingProcessState State { get; set; }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class HostingProcessServiceClient : System.ServiceModel.ClientBase<HostingProcessService> {
+        
+        public HostingProcessServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(endpointConfigurationName, remoteAddress) {
+        }
+        
+        public bool AutoDownload {
+            get { return base.Channel.get_AutoDownload(); }
+            set { base.Channel.set_AutoDownload(value); }
+        }
+        
+        public string MajorUpgradePath {
+            get { return base.Channel.get_MajorUpgradePath(); }
+        }
+        
+        public void RequestRestart() {
+            base.Channel.RequestRestart();
+        }
+        
+        public void RestartNow() {
+            base.Channel.RestartNow();
+        }
+        
+        public void CheckAndDownloadNow() {
+            base.Channel.CheckAndDownloadNow();
+        }
+        
+        public AutoUpdaterState GetState() {
+            return base.Channel.GetState();
+        }
+    }
 }
