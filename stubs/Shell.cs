@@ -114,11 +114,11 @@ namespace IBardCore.Communication.Shell
                     try
                     {
                         var reader = new StreamReader(pipe, _encoding);
-                        var writer = new StreamWriter(pipe, _encoding) { AutoFlush = true };
                         string sid;
                         while (!_stopped && (sid = reader.ReadLine()) != null)
                         {
-                            writer.WriteLine(_answer(sid));
+                            byte[] answer = _encoding.GetBytes(_answer(sid) + Environment.NewLine);
+                            pipe.Write(answer, 0, answer.Length);
                         }
                     }
                     catch (IOException e)

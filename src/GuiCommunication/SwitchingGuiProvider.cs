@@ -527,7 +527,7 @@ namespace IBardService.GuiCommunication
         public void PostBackgroundMessage(Exception exception, bool notifyUser)
         {
             var ex = TransformNotSerializedException(exception, false);
-            CollectRemotingError(guiProvider => HandleNotSerializedException(ex, guiProvider.PostBackgroundMessage));
+            CollectRemotingError(guiProvider => HandleNotSerializedException(ex, e => guiProvider.PostBackgroundMessage(e, notifyUser)));
         }
 
         public void PostBackgroundMessage(Exception exception, CollectedError.Subsystem subsystem, bool notifyUser)
