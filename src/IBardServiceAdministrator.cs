@@ -6,7 +6,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 
-
 using IBard.SQLServerDatabaseBackup;
 
 using IBardCommon;
