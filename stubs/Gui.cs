@@ -100,11 +100,9 @@ namespace IBardCoreStructure.HighLevelLogic.GUI
         public CollectedError(Exception error, Subsystem source)
         {
             Error = error;
-            Source = source;
         }
 
         public Exception Error { get; private set; }
-        public Subsystem Source { get; private set; }
     }
 
     public enum ApplicationTrustLevel
