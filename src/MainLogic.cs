@@ -249,7 +249,7 @@ namespace IBardService
 
         void MigrateAutoUpdater()
         {
-            string url = Assembly.GetEntryAssembly().CodeBase.Substring(startIndex: "file:///".Length);
+            string url = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
             string basePath = Path.GetDirectoryName(Path.GetDirectoryName(url));
             
             if (basePath != null)

@@ -27,6 +27,8 @@ namespace IBardService.Tests
             Directory.CreateDirectory("/usr/share/iBard24");
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string reports = Path.Combine(bin, "reports");
+            string oldConfig = Path.Combine(Path.GetDirectoryName(bin.TrimEnd('/')), "iBard24Service.exe.config");
+            File.WriteAllText(oldConfig, "<configuration><client address=\"https://ws.legacy-updates.example/update\"/></configuration>");
             string[] reportsBefore = Directory.Exists(reports) ? Directory.GetFiles(reports) : new string[0];
             if (ChannelServices.GetChannel("tcp") == null)
             {
@@ -47,6 +49,7 @@ namespace IBardService.Tests
                 try
                 {
                     IServiceAdministrator administrator = Connect();
+                    Assert.Contains("https://updates-service.example/update", File.ReadAllText(oldConfig));
                     Assert.True(hostingProcess.CheckAndDownloadNowCalled.WaitOne(0));
                     Assert.Equal(DownloaderState.VersionAvaliable, administrator.AutoUpdaterService.AutoUpdaterState.DownloaderState);
                     administrator.SendReport("I cannot log in", new LogCollection { "first log", "second log" });
