@@ -236,7 +236,11 @@ namespace IBardService
             {
                 Monitor.Enter(_logonPendingLock, ref lockWasTaken);
 
-                serviceFacade = _loggedFacades.FirstOrDefault(sf => sf.LoggedUserContext.ProfileHash == profileHash);
+                // Facades are removed under _loggedFacadesLock, so the list is read under it too.
+                lock (_loggedFacadesLock)
+                {
+                    serviceFacade = _loggedFacades.FirstOrDefault(sf => sf.LoggedUserContext.ProfileHash == profileHash);
+                }
             }
             finally
             {
@@ -253,7 +257,14 @@ namespace IBardService
             {
                 Monitor.Enter(_logonPendingLock, ref lockWasTaken);
 
-                serviceFacade = _loggedFacades.FirstOrDefault(sf => sf.HasInteractiveGui(new GuiProviderContext(sid)));
+                // The front ends are asked on a copy taken under the lock, so a facade can log off
+                // and remove itself while they answer.
+                ServiceFacade[] loggedFacades;
+                lock (_loggedFacadesLock)
+                {
+                    loggedFacades = _loggedFacades.ToArray();
+                }
+                serviceFacade = loggedFacades.FirstOrDefault(sf => sf.HasInteractiveGui(new GuiProviderContext(sid)));
             }
             finally
             {
@@ -264,8 +275,9 @@ namespace IBardService
 
         public IServiceFacade FindLoggedUserWithGUI(IAuthCredentials authCredentials)
         {
-            // The lock keeps the facade list from changing between the lookup and the GUI check.
-            lock (_loggedFacadesLock)
+            // The lock keeps a logon from changing the facade list between the lookup and the GUI
+            // check. It is the lock that Logon takes first, so both take the two locks in one order.
+            lock (_logonPendingLock)
             {
                 var serviceFacade = FindLoggedUser(authCredentials);
 
@@ -310,58 +322,63 @@ namespace IBardService
         /// </summary>
         private void AutologinUsers(object state)
         {
-            var defaultUsers = ProfilesManager.GetDefaultUsers();
-
-            var clearedBlacklistUsers = autologinBlacklist.Keys.Where(ac => !defaultUsers.Contains(ac)).ToList();
-            clearedBlacklistUsers.ForEach(ac => autologinBlacklist.Remove(ac));
-
-            foreach (var user in defaultUsers)
+            // A tick that runs long overlaps the next one on another thread; the lock lets one
+            // tick at a time read and change the back-off entries.
+            lock (autologinBlacklist)
             {
-                if (!autologinBlacklist.ContainsKey(user))
-                {
-                    autologinBlacklist.Add(user, new AutoLoginDelays());
-                }
+                var defaultUsers = ProfilesManager.GetDefaultUsers();
 
-                AutoLoginDelays delays = autologinBlacklist[user];
+                var clearedBlacklistUsers = autologinBlacklist.Keys.Where(ac => !defaultUsers.Contains(ac)).ToList();
+                clearedBlacklistUsers.ForEach(ac => autologinBlacklist.Remove(ac));
 
-                // While a back-off is running, each tick takes one minute off it and skips the
-                // attempt. The attempt comes on the first tick that finds RemainingDelay at zero.
-                // That is one tick after the countdown reaches zero, never below it.
-                if (delays.RemainingDelay != TimeSpan.Zero)
+                foreach (var user in defaultUsers)
                 {
-                    autologinBlacklist[user] = new AutoLoginDelays(delays.CurrentDelay, MathUtils.Max(delays.RemainingDelay - TimeSpan.FromMinutes(1), TimeSpan.Zero));
-                    continue;
-                }
-
-                try
-                {
-                    Logon(user, false, null);
-                    // A successful logon resets the back-off, so the next failure starts again
-                    // from MinimalLag.
-                    autologinBlacklist[user] = new AutoLoginDelays();
-                }
-                catch (ConnectionLostException ex)
-                {
-                    Logger.WriteException(ex);
-                }
-                catch (Exception ex)
-                {
-                    Logger.WriteException(ex);
-
-                    // Only these credential, account, version and web-service failures lengthen
-                    // the wait. Any other exception is logged and retried on the next tick.
-                    if (ex is InvalidCredentialsException ||
-                        ex is WebServiceLogOnFailedException ||
-                        ex is ClientVersionInvalidException ||
-                        ex is AccountException)
+                    if (!autologinBlacklist.ContainsKey(user))
                     {
-                        // The back-off doubles and is capped. The first failure waits MinimalLag
-                        // (15 min), then 30, 60 and 120 minutes, and stays at 120 (MaximalLag)
-                        // after that.
-                        TimeSpan delay = MathUtils.Min(delays.CurrentDelay == TimeSpan.Zero ? AutoLoginDelays.MinimalLag : delays.CurrentDelay + delays.CurrentDelay,
-                                                       AutoLoginDelays.MaximalLag);
-                        autologinBlacklist[user] = new AutoLoginDelays(delay, delay);
-                        Logger.WriteText("Next {0} login attempt in {1} minutes", user.Login, delay);
+                        autologinBlacklist.Add(user, new AutoLoginDelays());
+                    }
+
+                    AutoLoginDelays delays = autologinBlacklist[user];
+
+                    // While a back-off is running, each tick takes one minute off it and skips the
+                    // attempt. The attempt comes on the first tick that finds RemainingDelay at zero.
+                    // That is one tick after the countdown reaches zero, never below it.
+                    if (delays.RemainingDelay != TimeSpan.Zero)
+                    {
+                        autologinBlacklist[user] = new AutoLoginDelays(delays.CurrentDelay, MathUtils.Max(delays.RemainingDelay - TimeSpan.FromMinutes(1), TimeSpan.Zero));
+                        continue;
+                    }
+
+                    try
+                    {
+                        Logon(user, false, null);
+                        // A successful logon resets the back-off, so the next failure starts again
+                        // from MinimalLag.
+                        autologinBlacklist[user] = new AutoLoginDelays();
+                    }
+                    catch (ConnectionLostException ex)
+                    {
+                        Logger.WriteException(ex);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.WriteException(ex);
+
+                        // Only these credential, account, version and web-service failures lengthen
+                        // the wait. Any other exception is logged and retried on the next tick.
+                        if (ex is InvalidCredentialsException ||
+                            ex is WebServiceLogOnFailedException ||
+                            ex is ClientVersionInvalidException ||
+                            ex is AccountException)
+                        {
+                            // The back-off doubles and is capped. The first failure waits MinimalLag
+                            // (15 min), then 30, 60 and 120 minutes, and stays at 120 (MaximalLag)
+                            // after that.
+                            TimeSpan delay = MathUtils.Min(delays.CurrentDelay == TimeSpan.Zero ? AutoLoginDelays.MinimalLag : delays.CurrentDelay + delays.CurrentDelay,
+                                                           AutoLoginDelays.MaximalLag);
+                            autologinBlacklist[user] = new AutoLoginDelays(delay, delay);
+                            Logger.WriteText("Next {0} login attempt in {1} minutes", user.Login, delay);
+                        }
                     }
                 }
             }
@@ -394,7 +411,13 @@ namespace IBardService
             {
                 Monitor.Enter(_logonPendingLock, ref lockWasTaken);
 
-                var findAttachableServiceFacadeVisitor = new FindAttachableServiceFacadeVisitor(_loggedFacades, StaticDataProvider);
+                // The visitor may log on to SSO, so it matches on a copy taken under the lock.
+                List<ServiceFacade> loggedFacades;
+                lock (_loggedFacadesLock)
+                {
+                    loggedFacades = _loggedFacades.ToList();
+                }
+                var findAttachableServiceFacadeVisitor = new FindAttachableServiceFacadeVisitor(loggedFacades, StaticDataProvider);
                 credentials.Accept(findAttachableServiceFacadeVisitor);
                 serviceFacade = findAttachableServiceFacadeVisitor.FoundServiceFacade;
             }

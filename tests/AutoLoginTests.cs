@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using IBardCore.Communication.WebServices;
 using IBardCoreStructure.DataModel.LocalModel;
 using MiddleLayerSubsystems;
@@ -92,6 +93,22 @@ namespace IBardService.Tests
 
             Assert.Empty(Delays());
             Assert.Equal(3, File.ReadAllLines(_log).Count(line => line.Contains("InvalidLogonArgumentsException:")));
+        }
+
+        [Fact]
+        public async Task TicksThatWaitBehindAPendingLogonTryASavedUserOnce()
+        {
+            new IB24Profiles().AddDefaultUser(new AutoAuthCredentials(Ghost, "S-1-22-1-1000", "no such hash"));
+            ServiceFacade facade = Service.Logon(_administrator);
+            var frontEnd = new FakeGui("S-1-22-1-1000", true);
+            facade.RegisterGuiProvider(frontEnd.Provider);
+            frontEnd.Delay = TimeSpan.FromSeconds(1);
+
+            Task logon = Task.Run(() => Service.Logon(_administrator, new PlainAuthCredentials(Service.Login, Service.Password, "S-1-22-1-1000"), sidToLogout: "S-1-22-1-1000"));
+            await Task.Delay(300);
+            await Task.WhenAll(logon, Task.Run(() => Tick(1)), Task.Run(() => Tick(1)));
+
+            Assert.Equal(new[] { "00:15:00" }, Delays());
         }
     }
 }

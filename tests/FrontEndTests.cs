@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using IBardCoreStructure.DataModel.LocalModel;
 using IBardCoreStructure.FunctionalSubsystems.DatabaseBackup.Data;
 using IBardCoreStructure.HighLevelLogic.GUI;
 using IBardCoreStructure.RemoteCommunication;
 using IBardService.GuiCommunication;
+using ServiceClientCommon;
 using Xunit;
 
 namespace IBardService.Tests
@@ -41,6 +43,41 @@ namespace IBardService.Tests
             facade.UnRegisterGuiProvider(frontEnd.Provider);
 
             Assert.Null(_administrator.FindLoggedUser(facade.LoggedUserContext.ProfileHash));
+        }
+
+        [Fact]
+        public async Task AGuiLookupByCredentialsWaitsForAPendingLogonOfTheSameUser()
+        {
+            ServiceFacade facade = Service.Logon(_administrator, Sid);
+            var frontEnd = new FakeGui(Sid, true);
+            facade.RegisterGuiProvider(frontEnd.Provider);
+            frontEnd.Delay = TimeSpan.FromSeconds(1);
+            var credentials = new PlainAuthCredentials(Service.Login, Service.Password, Sid);
+
+            Task logon = Task.Run(() => Service.Logon(_administrator, credentials, sidToLogout: Sid));
+            await Task.Delay(300);
+            Task<IServiceFacade> lookup = Task.Run(() => _administrator.FindLoggedUserWithGUI(credentials));
+            Task both = Task.WhenAll(logon, lookup);
+
+            Assert.Same(both, await Task.WhenAny(both, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Same(facade, await lookup);
+        }
+
+        [Fact]
+        public async Task AGuiLookupBySidWhileAnotherUserLogsOffFindsTheUserOfTheSid()
+        {
+            ServiceFacade leaving = Service.Logon(_administrator, new PlainAuthCredentials(Service.CorporateLogin, Service.CorporatePassword, OtherSid));
+            var slowFrontEnd = new FakeGui(OtherSid, true);
+            leaving.RegisterGuiProvider(slowFrontEnd.Provider);
+            ServiceFacade facade = Service.Logon(_administrator, Sid);
+            facade.RegisterGuiProvider(new FakeGui(Sid, true).Provider);
+            slowFrontEnd.InteractiveDelay = TimeSpan.FromSeconds(1);
+
+            Task<IServiceFacade> lookup = Task.Run(() => _administrator.FindLoggedUserWithGUI(Sid));
+            await Task.Delay(300);
+            leaving.Stop(false);
+
+            Assert.Same(facade, await lookup);
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace IBardService.Tests
         public bool Interactive { get; private set; }
         public bool Dead { get; set; }
         public TimeSpan Delay { get; set; }
+        public TimeSpan InteractiveDelay { get; set; }
         public Dictionary<string, object> Answers { get; } = new Dictionary<string, object>();
         public List<IMethodCallMessage> Calls { get; } = new List<IMethodCallMessage>();
 
@@ -69,6 +70,7 @@ namespace IBardService.Tests
             switch (call.MethodName)
             {
                 case "get_IsInteractive":
+                    Thread.Sleep(InteractiveDelay);
                     result = Interactive;
                     break;
                 case "MatchesContext":
