@@ -40,7 +40,6 @@ namespace IBardService
                 // Profiles exist in current directory
                 if (currentApplicationProfilesDirectory.Length > 0)
                 {
-                    Trace.Unindent();
                     Trace.WriteLineIf(_traceSwitch.TraceInfo, "Aborting migration. Current directory not empty.");
                     return;
                 }
@@ -94,8 +93,17 @@ namespace IBardService
             foreach (string profile in sourcePathsToBeMoved)
             {
                 string pathToMove = Path.Combine(destDirectory, Path.GetFileName(profile));
-                HandleDiskOperationExceptions(
-                    () => MoveDirectory(source: profile, destanation: pathToMove));
+                // A file in use stops the move of its profile, which then keeps its older folder;
+                // the other profiles still move.
+                try
+                {
+                    HandleDiskOperationExceptions(
+                        () => MoveDirectory(source: profile, destanation: pathToMove));
+                }
+                catch (IOException ex)
+                {
+                    LogException(ex);
+                }
             }
 
             MoveFile(sourceDirectory, destDirectory, "profiles.dat");
@@ -150,6 +158,10 @@ namespace IBardService
                     LogException(unauthorizedAccessException);
                 }
             }
+            foreach (var directory in Directory.GetDirectories(source))
+            {
+                MoveDirectory(directory, Path.Combine(destanation, Path.GetFileName(directory)));
+            }
 
             try
             {
@@ -173,7 +185,7 @@ namespace IBardService
             List<string> paths = SearchInPaths(GetSearchPaths(agentGenericPaths));
             if (paths.Count > 0)
             {
-                string newestPath = paths[0];
+                string newestPath = null;
                 DateTime lastestWriteTimeDate = DateTime.MinValue;
                 Trace.Indent();
 // ReSharper disable once LoopCanBeConvertedToQuery
@@ -195,7 +207,7 @@ namespace IBardService
                 }
                 Trace.Unindent();
                 Trace.WriteLineIf(_traceSwitch.TraceVerbose, "newestPath = " + newestPath);
-                return new DirectoryInfo(newestPath);
+                return newestPath == null ? null : new DirectoryInfo(newestPath);
             }
             return null;
         }
@@ -229,7 +241,7 @@ namespace IBardService
 
             agentGenericPaths.Add(@"C:\Documents and Settings\*\" + userNameInPath + wildcardDir);
             agentGenericPaths.Add(Path.Combine(commonApplicationDataFolder, applicationDataFolderName) + wildcardDir);
-            agentGenericPaths.Add(@"C:\Windows\System32\config\systemprofile\AppData\Local" + wildcardDir);
+            agentGenericPaths.Add(Path.Combine(@"C:\Windows\System32\config\systemprofile\AppData\Local", applicationDataFolderName) + wildcardDir);
             agentGenericPaths.Add(@"C:\Users\*\" + userNameInPath + wildcardDir);
         }
 

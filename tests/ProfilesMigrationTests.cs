@@ -16,6 +16,8 @@ namespace IBardService.Tests
             _dataDirectory = Path.Combine(root, "share", "iBard24");
             Directory.CreateDirectory(Path.Combine(_olderDataDirectory, "profile1"));
             File.WriteAllText(Path.Combine(_olderDataDirectory, "profile1", "synch.dat"), "synch");
+            Directory.CreateDirectory(Path.Combine(_olderDataDirectory, "profile1", "cache"));
+            File.WriteAllText(Path.Combine(_olderDataDirectory, "profile1", "cache", "files.db"), "files");
             File.WriteAllText(Path.Combine(_olderDataDirectory, "profiles.dat"), "profiles");
             Directory.CreateDirectory(_dataDirectory);
         }
@@ -40,8 +42,22 @@ namespace IBardService.Tests
             Migrate();
 
             Assert.Equal("synch", File.ReadAllText(Path.Combine(_dataDirectory, "profile1", "synch.dat")));
+            Assert.Equal("files", File.ReadAllText(Path.Combine(_dataDirectory, "profile1", "cache", "files.db")));
             Assert.Equal("profiles", File.ReadAllText(Path.Combine(_dataDirectory, "profiles.dat")));
             Assert.False(Directory.Exists(Path.Combine(_olderDataDirectory, "profile1")));
+        }
+
+        [Fact]
+        public void AProfileFileInUseKeepsItsProfileInTheOlderFolderAndTheRestMoves()
+        {
+            string synchDat = Path.Combine(_olderDataDirectory, "profile1", "synch.dat");
+            using (new FileStream(synchDat, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Migrate();
+            }
+
+            Assert.Equal("synch", File.ReadAllText(synchDat));
+            Assert.Equal("profiles", File.ReadAllText(Path.Combine(_dataDirectory, "profiles.dat")));
         }
 
         [Fact]
