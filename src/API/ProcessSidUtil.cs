@@ -66,7 +66,14 @@ namespace IBardService.API
             hSid = IntPtr.Zero;
             if (OpenProcessToken(hProcess, TOKEN_QUERY, ref TokenHandle))
             {
-                ProcessTokenToSid(TokenHandle, out hSid);
+                try
+                {
+                    ProcessTokenToSid(TokenHandle, out hSid);
+                }
+                finally
+                {
+                    CloseHandle(TokenHandle);
+                }
             }
             else
             {
