@@ -73,7 +73,11 @@ namespace IBardService
         {
             ServiceOperation(() => _service.RestartNow());
             // Raises Exited right away instead of waiting for the process to end, so listeners can
-            // react to the restart now.
+            // react to the restart now; the process's own Exited is not passed on a second time.
+            if (_hostProcess != null)
+            {
+                _hostProcess.Exited -= HostProcessExited;
+            }
             HostProcessExited(this, EventArgs.Empty);
         }
 

@@ -693,7 +693,7 @@ namespace IBardService.GuiCommunication
         /// </summary>
         public bool HasInteractiveGui(GuiProviderContext context)
         {
-            foreach (var guiProvider in _currentGuiProvider)
+            foreach (var guiProvider in _currentGuiProvider.ToList())
             {
                 try
                 {
@@ -768,7 +768,7 @@ namespace IBardService.GuiCommunication
         /// </summary>
         public void NotifyCopyEnqueued()
         {
-            foreach (IGuiProvider guiProvider in _currentGuiProvider)
+            foreach (IGuiProvider guiProvider in _currentGuiProvider.ToList())
             {
                 try
                 {
