@@ -91,10 +91,11 @@ namespace ServiceClientCommon
 
         /// <summary>
         /// Leases never run out, so callbacks and facades stay reachable while a front end lives.
+        /// Mono takes a lease time of zero as one that has run out already, so it is a century.
         /// </summary>
         public static void ConfigureLifetimeServices()
         {
-            LifetimeServices.LeaseTime = TimeSpan.Zero;
+            LifetimeServices.LeaseTime = TimeSpan.FromDays(36500);
         }
 
         public IChannel ConfigureServerChannel()
