@@ -44,33 +44,7 @@ namespace IBardService
         ShellInformationProvider _currentShellInformationProvider;
         ContextMenuInformationProvider _currentContextMenuInformationProvider;
 
-        EventHandler<EventArgs> _stopped;
-
-        public event EventHandler<EventArgs> Stopped
-        {
-            add
-            {
-                EventHandler<EventArgs> handler = _stopped;
-                EventHandler<EventArgs> lInternalDelegate;
-                do
-                {
-                    lInternalDelegate = handler;
-                    EventHandler<EventArgs> lTemp = (EventHandler<EventArgs>)Delegate.Combine(lInternalDelegate, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _stopped, lTemp, lInternalDelegate);
-                } while (handler != lInternalDelegate);
-            }
-            remove
-            {
-                EventHandler<EventArgs> handler = _stopped;
-                EventHandler<EventArgs> lInternalDelegate;
-                do
-                {
-                    lInternalDelegate = handler;
-                    EventHandler<EventArgs> lTemp = (EventHandler<EventArgs>)Delegate.Remove(lInternalDelegate, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _stopped, lTemp, lInternalDelegate);
-                } while (handler != lInternalDelegate);
-            }
-        }
+        public event EventHandler<EventArgs> Stopped;
 
         static void InitSslValidator()
         {
@@ -332,9 +306,9 @@ namespace IBardService
 
         void OnStopped()
         {
-            if (_stopped != null)
+            if (Stopped != null)
             {
-                _stopped(this, EventArgs.Empty);
+                Stopped(this, EventArgs.Empty);
             }
         }
 
