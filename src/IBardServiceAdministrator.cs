@@ -126,18 +126,11 @@ namespace IBardService
         {
             StopAutologinTimer();
             ServiceFacade[] loggedFacadesCopy;
-            bool lockWasTaken = false;
-            try
+            lock (_loggedFacadesLock)
             {
-                Monitor.Enter(_loggedFacadesLock, ref lockWasTaken);
-
                 // Facades are stopped outside the lock, working on a copy. A facade that logs off
                 // while stopping removes itself from _loggedFacades under this same lock.
                 loggedFacadesCopy = _loggedFacades.ToArray();
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_loggedFacadesLock);
             }
 
             foreach (ServiceFacade serviceFacade in loggedFacadesCopy)
@@ -231,20 +224,13 @@ namespace IBardService
         public IServiceFacade FindLoggedUser(string profileHash)
         {
             ServiceFacade serviceFacade;
-            bool lockWasTaken = false;
-            try
+            lock (_logonPendingLock)
             {
-                Monitor.Enter(_logonPendingLock, ref lockWasTaken);
-
                 // Facades are removed under _loggedFacadesLock, so the list is read under it too.
                 lock (_loggedFacadesLock)
                 {
                     serviceFacade = _loggedFacades.FirstOrDefault(sf => sf.LoggedUserContext.ProfileHash == profileHash);
                 }
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_logonPendingLock);
             }
             return serviceFacade;
         }
@@ -252,11 +238,8 @@ namespace IBardService
         public IServiceFacade FindLoggedUserWithGUI(string sid)
         {
             ServiceFacade serviceFacade;
-            bool lockWasTaken = false;
-            try
+            lock (_logonPendingLock)
             {
-                Monitor.Enter(_logonPendingLock, ref lockWasTaken);
-
                 // The front ends are asked on a copy taken under the lock, so a facade can log off
                 // and remove itself while they answer.
                 ServiceFacade[] loggedFacades;
@@ -265,10 +248,6 @@ namespace IBardService
                     loggedFacades = _loggedFacades.ToArray();
                 }
                 serviceFacade = loggedFacades.FirstOrDefault(sf => sf.HasInteractiveGui(new GuiProviderContext(sid)));
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_logonPendingLock);
             }
             return serviceFacade;
         }
@@ -298,19 +277,12 @@ namespace IBardService
         #endregion
         private void StartAutoLoginTimer()
         {
-            bool lockWasTaken = false;
-            try
+            lock (_timerLock)
             {
-                Monitor.Enter(_timerLock, ref lockWasTaken);
-
                 // The first run happens immediately (due time zero), then every minute.
                 // AutologinUsers counts each waiting period down in one-minute ticks, so this
                 // period must stay at one minute.
                 _timer = new Timer(AutologinUsers, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_timerLock);
             }
         }
 
@@ -386,17 +358,10 @@ namespace IBardService
 
         private void StopAutologinTimer()
         {
-            bool lockWasTaken = false;
-            try
+            lock (_timerLock)
             {
-                Monitor.Enter(_timerLock, ref lockWasTaken);
-
                 _timer.Dispose();
                 _timer = null;
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_timerLock);
             }
         }
 
@@ -406,11 +371,8 @@ namespace IBardService
         private ServiceFacade FindLoggedUser(IAuthCredentials credentials)
         {
             ServiceFacade serviceFacade;
-            bool lockWasTaken = false;
-            try
+            lock (_logonPendingLock)
             {
-                Monitor.Enter(_logonPendingLock, ref lockWasTaken);
-
                 // The visitor may log on to SSO, so it matches on a copy taken under the lock.
                 List<ServiceFacade> loggedFacades;
                 lock (_loggedFacadesLock)
@@ -420,10 +382,6 @@ namespace IBardService
                 var findAttachableServiceFacadeVisitor = new FindAttachableServiceFacadeVisitor(loggedFacades, StaticDataProvider);
                 credentials.Accept(findAttachableServiceFacadeVisitor);
                 serviceFacade = findAttachableServiceFacadeVisitor.FoundServiceFacade;
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_logonPendingLock);
             }
             return serviceFacade;
         }
@@ -439,11 +397,8 @@ namespace IBardService
         private ServiceFacade Logon(IAuthCredentials credentials, bool saveCredentials, string sidToLogout)
         {
             ServiceFacade serviceFacade;
-            bool lockWasTaken = false;
-            try
+            lock (_logonPendingLock)
             {
-                Monitor.Enter(_logonPendingLock, ref lockWasTaken);
-
                 serviceFacade = FindLoggedUser(credentials);
 
                 bool logonSuccessful;
@@ -476,10 +431,6 @@ namespace IBardService
                     }
                 }
             }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_logonPendingLock);
-            }
             return serviceFacade;
         }
 
@@ -491,11 +442,8 @@ namespace IBardService
         {
             var serviceFacade = sender as ServiceFacade;
 
-            bool lockWasTaken = false;
-            try
+            lock (_lock)
             {
-                Monitor.Enter(_lock, ref lockWasTaken);
-
                 switch (args.StatusChangeAction)
                 {
                     case ChangeAction.Registred:
@@ -518,10 +466,6 @@ namespace IBardService
                         StopIfNecessary(args, serviceFacade);
                         break;
                 }
-            }
-            finally
-            {
-                if (lockWasTaken) Monitor.Exit(_lock);
             }
         }
 
