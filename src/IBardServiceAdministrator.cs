@@ -164,7 +164,7 @@ namespace IBardService
             ManualResetEvent waitHandle;
             var asyncResult = new ConnectToIBardAsyncResult(out waitHandle, state);
 
-            ThreadPool.QueueUserWorkItem(param0 =>
+            ThreadPool.QueueUserWorkItem(_ =>
             {
                 Exception exception = null;
                 try
@@ -548,10 +548,10 @@ namespace IBardService
 
             foreach (var serviceFacade in loggedFacades)
             {
-                var pat = serviceFacade.CanUseApi(pathProcessImage, guiContext);
-                if (pat == ApplicationTrustLevel.Trusted || pat == ApplicationTrustLevel.Untrusted || pat == ApplicationTrustLevel.AlwaysUntrusted)
+                var trustLevel = serviceFacade.CanUseApi(pathProcessImage, guiContext);
+                if (trustLevel == ApplicationTrustLevel.Trusted || trustLevel == ApplicationTrustLevel.Untrusted || trustLevel == ApplicationTrustLevel.AlwaysUntrusted)
                 {
-                    return pat;
+                    return trustLevel;
                 }
             }
 
@@ -654,10 +654,7 @@ namespace IBardService
 
         private static Version GetAssemblyVersion()
         {
-            var assembly = System.Reflection.Assembly.GetEntryAssembly();
-            var assemblyName = assembly.GetName();
-            var assemblyVersion = assemblyName.Version;
-            return assemblyVersion;
+            return System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
         }
 
         #region Nested types

@@ -48,14 +48,12 @@ namespace IBardService
 
         static void InitSslValidator()
         {
-            ServicePointManager.ServerCertificateValidationCallback = (ServicePointManager.ServerCertificateValidationCallback + CertificateValidator.Validate);
+            ServicePointManager.ServerCertificateValidationCallback += CertificateValidator.Validate;
         }
 
         static Version GetAssemblyVersion()
         {
-            Assembly lCurrentAssembly = Assembly.GetEntryAssembly();
-            AssemblyName n = lCurrentAssembly.GetName();
-            return n.Version;
+            return Assembly.GetEntryAssembly().GetName().Version;
         }
 
         public MainLogic(bool asSeperateProcess)
