@@ -168,7 +168,7 @@ namespace IBardService
         /// </summary>
         private void ServiceOperation(Action action)
         {
-            using (_service = CreateHostingClient() as HostingProcessServiceClient)
+            using (_service = CreateHostingClient())
             {
                 action.Invoke();
             }

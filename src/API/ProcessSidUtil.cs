@@ -87,21 +87,21 @@ namespace IBardService.API
         /// </summary>
         private static void ProcessTokenToSid(IntPtr token, out IntPtr SID)
         {
-            IntPtr TokenInformation = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)2);
-            SID = System.IntPtr.Zero;
+            IntPtr TokenInformation = Marshal.AllocHGlobal(2);
+            SID = IntPtr.Zero;
             try
             {
-                int ReturnLength = (int)2;
-                bool bSuccess = GetTokenInformation(token, TOKEN_INFORMATION_CLASS.TokenUser, TokenInformation, ReturnLength, ref ReturnLength);
+                int ReturnLength = 2;
+                GetTokenInformation(token, TOKEN_INFORMATION_CLASS.TokenUser, TokenInformation, ReturnLength, ref ReturnLength);
                 // Read right after the call, because any later interop call with SetLastError can
                 // overwrite the value.
-                long hr = Marshal.GetLastWin32Error();
-                if (hr == ERROR_INSUFFICIENT_BUFFER)
+                long lastError = Marshal.GetLastWin32Error();
+                if (lastError == ERROR_INSUFFICIENT_BUFFER)
                 {
                     // The probe buffer is freed before replacing it, so the finally block only
                     // ever frees the current allocation.
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(TokenInformation);
-                    TokenInformation = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)ReturnLength);
+                    Marshal.FreeHGlobal(TokenInformation);
+                    TokenInformation = Marshal.AllocHGlobal(ReturnLength);
                     if (!GetTokenInformation(token, TOKEN_INFORMATION_CLASS.TokenUser, TokenInformation, ReturnLength, ref ReturnLength))
                     {
                         throw new Exception(string.Format("Unable to get token user, error = {0}", Marshal.GetLastWin32Error()));
@@ -109,7 +109,7 @@ namespace IBardService.API
                 }
                 // The TOKEN_USER entry is read from the start of the buffer filled by
                 // GetTokenInformation.
-                TOKEN_USER UserToken = (TOKEN_USER)System.Runtime.InteropServices.Marshal.PtrToStructure(TokenInformation, typeof(TOKEN_USER));
+                TOKEN_USER UserToken = (TOKEN_USER)Marshal.PtrToStructure(TokenInformation, typeof(TOKEN_USER));
 
                 // The SID lies inside TokenInformation, which is freed below, so the caller gets a
                 // copy of its own to free.
@@ -122,7 +122,7 @@ namespace IBardService.API
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(TokenInformation);
+                Marshal.FreeHGlobal(TokenInformation);
             }
         }
 
