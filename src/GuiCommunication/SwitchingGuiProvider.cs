@@ -321,9 +321,7 @@ namespace IBardService.GuiCommunication
                     if (!guiProvider.MatchesContext(_currentContext))
                         continue;
 
-                    var guiProviderValue = guiProvider;
-                    // The loop variable is copied so the lambda binds this iteration's provider.
-                    res = IBardCommon.Extensions.RetryOnEvilRemotingException(() => method(guiProviderValue));
+                    res = IBardCommon.Extensions.RetryOnEvilRemotingException(() => method(guiProvider));
 
                     success = true;
                 }
@@ -355,8 +353,7 @@ namespace IBardService.GuiCommunication
                 {
                     if (_currentContext != GuiProviderContext.AllGui && !guiProvider.MatchesContext(_currentContext))
                         continue;
-                    var guiProviderValue = guiProvider;
-                    IBardCommon.Extensions.RetryOnEvilRemotingException(() => method(guiProviderValue));
+                    IBardCommon.Extensions.RetryOnEvilRemotingException(() => method(guiProvider));
                     
                     success = true;
                 }
