@@ -12,6 +12,7 @@ using System.Runtime.Remoting.Lifetime;
 using System.Security.Permissions;
 using System.Text;
 using System.Threading;
+using iBard24;
 using IBard.SQLServerDatabaseBackup;
 using IBardCommon;
 using IBardCommon.Paths;
@@ -200,7 +201,7 @@ namespace IBardService
 
         void MigrateVirtualDrive()
         {
-            string lPath = Path.Combine(IBardLocalPath.Wrap(Assembly.GetExecutingAssembly().Location).GetParent().GetParent().ToString(), "VirtualDriveLauncher.exe");
+            string lPath = Path.Combine(IBardLocalPath.Wrap(Assembly.GetExecutingAssembly().Location).GetParent().GetParent().ToString(), FileNames.VirtualDriveLauncherExe);
             Logger.WriteText("Checking if VirtualDriveLauncher.exe should be deleted: " + lPath);
             if (File.Exists(lPath)) 
             {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Permissions;
+using iBard24;
 using IBardCommon;
 using IBardCoreStructure.HighLevelLogic;
 
@@ -73,7 +74,7 @@ namespace IBardService
             foreach (DirectoryInfo subDir in dir.GetDirectories())
             {
                 FileInfo[] subDirFiles = subDir.GetFiles();
-                bool pathContainsSynchDat = subDirFiles.Any(fi => fi.Name == "synch.dat");
+                bool pathContainsSynchDat = subDirFiles.Any(fi => fi.Name == FileNames.SynchronizationDatabaseFileName);
                 if (pathContainsSynchDat)
                 {
                     pathsWithProfiles.Add(subDir);
@@ -106,7 +107,7 @@ namespace IBardService
                 }
             }
 
-            MoveFile(sourceDirectory, destDirectory, "profiles.dat");
+            MoveFile(sourceDirectory, destDirectory, FileNames.ProfilesFileName);
 
             Trace.Unindent();
         }
@@ -221,7 +222,7 @@ namespace IBardService
             }
 
             
-            IEnumerable<string> synchFilePaths = profilesDirs.Select(di => Path.Combine(di.FullName, "synch.dat"));
+            IEnumerable<string> synchFilePaths = profilesDirs.Select(di => Path.Combine(di.FullName, FileNames.SynchronizationDatabaseFileName));
             synchFilePaths = synchFilePaths.Where(File.Exists);
 
             return synchFilePaths.Max(filePath => File.GetLastAccessTime(filePath));
