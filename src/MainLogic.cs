@@ -344,9 +344,9 @@ namespace IBardService
             PipeServerHelper.RegisterDrive();
         }
 
-        void StartContextMenuService(Func<string, LocalFilesIBardOperationsHandler> facadeResolver)
+        void StartContextMenuService(Func<string, LocalFilesIBardOperationsHandler> handlerResolver)
         {
-            _currentContextMenuInformationProvider = new ContextMenuInformationProvider(facadeResolver, Encoding.GetEncoding(0));
+            _currentContextMenuInformationProvider = new ContextMenuInformationProvider(handlerResolver, Encoding.GetEncoding(0));
             _currentContextMenuInformationProvider.Start();
             PipeServerHelper.RegisterMenu();
         }

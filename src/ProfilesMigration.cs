@@ -231,17 +231,17 @@ namespace IBardService
         static void BuildGenericPaths(List<string> agentGenericPaths)
         {
             string applicationDataFolderName = "iBard24";
-            const int commonApplicationDataFolderDepth = 2;
+            const int localApplicationDataFolderDepth = 2;
 
-            var commonApplicationDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string[] pathSegments = commonApplicationDataFolder.Split(Path.DirectorySeparatorChar);
-            IEnumerable<string> last2PathSegmetns = pathSegments.Skip(pathSegments.Length - commonApplicationDataFolderDepth);
+            var localApplicationDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string[] pathSegments = localApplicationDataFolder.Split(Path.DirectorySeparatorChar);
+            IEnumerable<string> last2PathSegmetns = pathSegments.Skip(pathSegments.Length - localApplicationDataFolderDepth);
 
             string userNameInPath = Path.Combine(Path.Combine(last2PathSegmetns.First(), last2PathSegmetns.Last()), applicationDataFolderName);
             string wildcardDir = Path.DirectorySeparatorChar + "?0";
 
             agentGenericPaths.Add(@"C:\Documents and Settings\*\" + userNameInPath + wildcardDir);
-            agentGenericPaths.Add(Path.Combine(commonApplicationDataFolder, applicationDataFolderName) + wildcardDir);
+            agentGenericPaths.Add(Path.Combine(localApplicationDataFolder, applicationDataFolderName) + wildcardDir);
             agentGenericPaths.Add(Path.Combine(@"C:\Windows\System32\config\systemprofile\AppData\Local", applicationDataFolderName) + wildcardDir);
             agentGenericPaths.Add(@"C:\Users\*\" + userNameInPath + wildcardDir);
         }

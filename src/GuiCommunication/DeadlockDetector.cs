@@ -17,7 +17,7 @@ namespace IBardService.GuiCommunication
         private readonly TimeSpan _deadlockTimeout = TimeSpan.FromSeconds(20);
         private readonly TimeSpan _methodTimeout = TimeSpan.FromSeconds(3);
 
-        private readonly Dictionary<Guid, MethodExecutionInfo> _list = new Dictionary<Guid, MethodExecutionInfo>();
+        private readonly Dictionary<Guid, MethodExecutionInfo> _runningMethods = new Dictionary<Guid, MethodExecutionInfo>();
         private readonly object _waitLock = new object();
 
         public DeadlockDetector()
@@ -45,12 +45,12 @@ namespace IBardService.GuiCommunication
                         break;
                     }
                 }
-                var list = new List<MethodExecutionInfo>();
+                var possibleDeadlocks = new List<MethodExecutionInfo>();
                 bool anyTimeout = false;
-                lock (_list)
+                lock (_runningMethods)
                 {
                     DateTime now = DateTime.Now;
-                    foreach (var d in _list)
+                    foreach (var d in _runningMethods)
                     {
                         MethodExecutionInfo info = d.Value;
                         TimeSpan diff = now - info.StartTime;
@@ -68,7 +68,7 @@ namespace IBardService.GuiCommunication
                             }
                             else
                             {
-                                list.Add(info);
+                                possibleDeadlocks.Add(info);
                             }
                         }
                         if (diff > _methodTimeout)
@@ -82,10 +82,10 @@ namespace IBardService.GuiCommunication
                 }
                 // The list is printed only in a pass that also saw a new timeout and holds more
                 // than two older stuck calls.
-                if (anyTimeout && list.Count > 2)
+                if (anyTimeout && possibleDeadlocks.Count > 2)
                 {
                     Logger.WriteText("Possible deadlocks:");
-                    foreach (var info in list)
+                    foreach (var info in possibleDeadlocks)
                     {
                         Logger.WriteText(info.MyStackFrame.ToString());
                     }
@@ -96,12 +96,12 @@ namespace IBardService.GuiCommunication
         public Guid SignalMethodStart()
         {
             Guid guid = Guid.NewGuid();
-            lock (_list)
+            lock (_runningMethods)
             {
                 var methodStartInfo = new MethodExecutionInfo();
                 // The StackFrame is captured inside the constructor, so the depth used there
                 // assumes this call path.
-                _list.Add(guid, methodStartInfo);
+                _runningMethods.Add(guid, methodStartInfo);
                 methodStartInfo.StartTime = DateTime.Now;
             }
             return guid;
@@ -111,12 +111,12 @@ namespace IBardService.GuiCommunication
         {
             DateTime now = DateTime.Now;
             MethodExecutionInfo info;
-            lock (_list)
+            lock (_runningMethods)
             {
                 // Throws KeyNotFoundException if the guid was not returned by SignalMethodStart or
                 // was already ended.
-                info = _list[methodGuid];
-                _list.Remove(methodGuid);
+                info = _runningMethods[methodGuid];
+                _runningMethods.Remove(methodGuid);
             }
             if (now - info.StartTime > _methodTimeout)
             {

@@ -258,11 +258,11 @@ namespace IBardService.GuiCommunication
                     tmpDBBackupDataCollection = _collectedDBBackupData;
                     _collectedDBBackupData = new List<DBBackupData>();
                 }
-                foreach (DBBackupData error in tmpDBBackupDataCollection)
+                foreach (DBBackupData backupData in tmpDBBackupDataCollection)
                 {
                     try
                     {
-                        guiProvider.ShowDatabaseBackupWizardWindow(error);
+                        guiProvider.ShowDatabaseBackupWizardWindow(backupData);
                     }
                     catch (RemotingException)
                     {
